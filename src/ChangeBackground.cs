@@ -201,7 +201,7 @@ namespace RadioPlayerV2
                             return;
 
                         isStretched = resultStretch == DialogResult.Yes;
-                        SetBackgroundImage(OriginalImage ?? _currentImage, isStretched);
+                        SetBackgroundImage(_currentImage, isStretched);
 
                         isGif = _currentImage.RawFormat.Equals(ImageFormat.Gif);
 
@@ -264,6 +264,7 @@ namespace RadioPlayerV2
 
                                     isStretched = resultStretch == DialogResult.Yes;
                                     SetBackgroundImage(OriginalImage, isStretched);
+                                    SaveSelectedImage(OriginalImage, isStretched, isGif);
                                 }
                             }
                             else
@@ -286,7 +287,8 @@ namespace RadioPlayerV2
                 if (loadedImage != null)
                 {
                     // Проверяем, является ли изображение анимированным GIF
-                    int frameCount = loadedImage.GetFrameCount(FrameDimension.Time);
+                    // Mono's GDI+ fails on a time frame count of a bitmap that has no time dimension.
+                    int frameCount = ImageAnimator.CanAnimate(loadedImage) ? loadedImage.GetFrameCount(FrameDimension.Time) : 1;
 
                     if (frameCount > 1)
                     {
