@@ -125,7 +125,8 @@ namespace RadioPlayerV2
                         // An animated GIF is kept as loaded, because a Bitmap copy would hold only
                         // the active frame; FromFile keeps the file locked while this image lives.
                         Image gifImage = Image.FromFile(openFileDialog.FileName);
-                        int frameCount = gifImage.GetFrameCount(FrameDimension.Time);
+                        // Mono's GDI+ fails on a time frame count of a GIF that has no animation.
+                        int frameCount = ImageAnimator.CanAnimate(gifImage) ? gifImage.GetFrameCount(FrameDimension.Time) : 1;
 
                         // A single-frame GIF falls through to the copy path below.
                         if (frameCount > 1)
@@ -133,6 +134,7 @@ namespace RadioPlayerV2
                             Log($"Animated GIF loaded successfully from {openFileDialog.FileName} with {frameCount} frames");
                             return gifImage; // Возвращаем анимированный GIF без клонирования
                         }
+                        gifImage.Dispose();
                     }
 
                     // Для статических изображений — копируем
@@ -237,15 +239,22 @@ namespace RadioPlayerV2
                                     if (tempImage.RawFormat.Equals(ImageFormat.Gif))
                                     {
                                         // Загружаем первый кадр анимации
-                                        int frameCount = tempImage.GetFrameCount(FrameDimension.Time);
+                                        // Mono's GDI+ has no time dimension in a GIF without animation.
+                                        int frameCount = ImageAnimator.CanAnimate(tempImage) ? tempImage.GetFrameCount(FrameDimension.Time) : 1;
                                         Image[] frames = new Image[frameCount];
                                         for (int i = 0; i < frameCount; i++)
                                         {
-                                            tempImage.SelectActiveFrame(FrameDimension.Time, i);
+                                            if (frameCount > 1)
+                                                tempImage.SelectActiveFrame(FrameDimension.Time, i);
                                             frames[i] = new Bitmap(tempImage); // Создаем копию каждого кадра
                                         }
 
                                         OriginalImage = frames[0]; // Устанавливаем первый кадр как оригинал
+                                        bmpToUse.Dispose();
+                                        for (int i = 1; i < frameCount; i++)
+                                        {
+                                            frames[i].Dispose();
+                                        }
                                         previewPictureBox.Image = frames[0]; // Показываем первый кадр в предпросмотре
 
                                         isGif = true;
@@ -286,6 +295,19 @@ namespace RadioPlayerV2
                 Image loadedImage = LoadImageFromFile();
                 if (loadedImage != null)
                 {
+                    // An earlier GIF preview goes, and so does the earlier image unless the owner shows it.
+                    foreach (AnimatedGifControl oldPreview in this.Controls.OfType<AnimatedGifControl>().ToList())
+                    {
+                        this.Controls.Remove(oldPreview);
+                        oldPreview.Dispose();
+                    }
+                    if (_currentImage != null && _currentImage != Owner?.BackgroundImage)
+                    {
+                        // Mono still paints the picture box after it is removed for a GIF preview.
+                        previewPictureBox.Image = null;
+                        _currentImage.Dispose();
+                    }
+
                     // Проверяем, является ли изображение анимированным GIF
                     // Mono's GDI+ fails on a time frame count of a bitmap that has no time dimension.
                     int frameCount = ImageAnimator.CanAnimate(loadedImage) ? loadedImage.GetFrameCount(FrameDimension.Time) : 1;
@@ -310,6 +332,7 @@ namespace RadioPlayerV2
                     else
                     {
                         previewPictureBox.Image = loadedImage;
+                        this.Controls.Add(previewPictureBox);
                         _currentImage = loadedImage;
                     }
                 }

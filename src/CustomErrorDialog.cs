@@ -131,6 +131,7 @@ namespace RadioPlayerV2
 
             // Отображаем форму как модальное окно
             communicationForm.ShowDialog();
+            communicationForm.Dispose();
         }
 
         private void btnIgnore_Click(object sender, EventArgs e)

@@ -43,16 +43,17 @@ namespace RadioPlayerV2.Tests
             Directory.Delete(pictures, true);
         }
 
-        private string SavePng(int width, int height)
+        /// <summary>Saves a one-colour picture; a GIF has a single frame.</summary>
+        private string SaveImage(int width, int height, string extension = ".png")
         {
-            string path = Path.Combine(pictures, $"picture{width}.png");
+            string path = Path.Combine(pictures, $"picture{width}{extension}");
             using (var bitmap = new Bitmap(width, height))
             {
                 using (var g = Graphics.FromImage(bitmap))
                 {
                     g.Clear(Color.Red);
                 }
-                bitmap.Save(path, ImageFormat.Png);
+                bitmap.Save(path, extension == ".gif" ? ImageFormat.Gif : ImageFormat.Png);
             }
             return path;
         }
@@ -95,12 +96,14 @@ namespace RadioPlayerV2.Tests
 
         private AnimatedGifControl BackgroundGif => form.Controls.OfType<AnimatedGifControl>().SingleOrDefault();
 
-        [Fact]
-        public void ApplyOfPickedImageSetsTheOwnersBackgroundAndStoresIt()
+        [Theory]
+        [InlineData(".png")]
+        [InlineData(".gif")]
+        public void ApplyOfPickedImageSetsTheOwnersBackgroundAndStoresIt(string extension)
         {
             ChangeBackground(
                 Answers.Press<ChangeBackground>("Обзор"),
-                Answers.OpenFile(SavePng(40, 30)),
+                Answers.OpenFile(SaveImage(40, 30, extension)),
                 Answers.Press<ChangeBackground>("Применить"),
                 Answers.Message("Yes"),
                 Answers.Message("OK"));
@@ -116,7 +119,7 @@ namespace RadioPlayerV2.Tests
         {
             ChangeBackground(
                 Answers.Press<ChangeBackground>("Обзор"),
-                Answers.OpenFile(SavePng(40, 30)),
+                Answers.OpenFile(SaveImage(40, 30)),
                 Answers.Press<ChangeBackground>("Применить"),
                 Answers.Message("Cancel"));
 
@@ -195,10 +198,11 @@ namespace RadioPlayerV2.Tests
 
         [Theory]
         [InlineData("picture16.png", ".png", false)]
+        [InlineData("picture16.gif", ".gif", true)]
         [InlineData("anim.gif", ".gif", true)]
         public void ApplyOfImageLinkSetsTheOwnersBackgroundAndStoresIt(string name, string extension, bool gif)
         {
-            SavePng(16, 12);
+            SaveImage(16, 12, extension);
             using (var server = Serve())
             {
                 ChangeBackground(
@@ -218,7 +222,7 @@ namespace RadioPlayerV2.Tests
         [Fact]
         public void PickedImageIsShownAfterALinkWasApplied()
         {
-            SavePng(16, 12);
+            SaveImage(16, 12);
             using (var server = Serve())
             {
                 ChangeBackground(
@@ -227,7 +231,7 @@ namespace RadioPlayerV2.Tests
                     Answers.Message("Yes"),
                     Answers.Message("OK"),
                     Answers.Press<ChangeBackground>("Обзор"),
-                    Answers.OpenFile(SavePng(40, 30)),
+                    Answers.OpenFile(SaveImage(40, 30)),
                     Answers.Press<ChangeBackground>("Применить"),
                     Answers.Message("Yes"),
                     Answers.Message("OK"));
@@ -270,7 +274,7 @@ namespace RadioPlayerV2.Tests
         public void LaterBackgroundReplacesEarlierOne()
         {
             using (var animated = Image.FromFile(gif))
-            using (var png = Image.FromFile(SavePng(40, 30)))
+            using (var png = Image.FromFile(SaveImage(40, 30)))
             {
                 form.SetBackgroundImage(animated, true);
                 Assert.Equal(form.ClientSize, BackgroundGif.Size);
@@ -291,7 +295,7 @@ namespace RadioPlayerV2.Tests
         [Fact]
         public void StoredBackgroundIsShownAtNextStart()
         {
-            Settings.Default.BackgroundImagePath = SavePng(40, 30);
+            Settings.Default.BackgroundImagePath = SaveImage(40, 30);
             Settings.Default.BackgroundIsStretched = true;
             using (var next = new Form1())
             {
