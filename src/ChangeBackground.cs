@@ -138,9 +138,9 @@ namespace RadioPlayerV2
                     }
 
                     // Для статических изображений — копируем
-                    using (FileStream acceptFile = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read))
+                    using (FileStream fileStream = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read))
                     {
-                        using (Image tempImage = Image.FromStream(acceptFile, true, true))
+                        using (Image tempImage = Image.FromStream(fileStream, true, true))
                         {
                             Log("Image loaded successfully from " + openFileDialog.FileName);
                             // GDI+ needs the source stream open for the life of an image read from
